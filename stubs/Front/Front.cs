@@ -255,6 +255,14 @@ namespace Stubs.Front
             }
         }
 
+        public IReadOnlyDictionary<string, string> GetExternalData(Guid orderId)
+        {
+            lock (_sync)
+            {
+                return new Dictionary<string, string>(FindState(orderId).ExternalData);
+            }
+        }
+
         public void AddClientToOrder(IOrder order, IClient client, ICredentials credentials)
         {
             CheckCredentials(credentials);

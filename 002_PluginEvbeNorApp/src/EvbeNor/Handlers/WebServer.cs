@@ -34,6 +34,8 @@ namespace Plugin.EvbeNor.App.Handlers
 				WebServerEngine = new WebServerEngine();
 				// устанавливаем обработчик главного метода, он будет вызываться каждый раз, когда запрос провалидирует нас на существование
 				WebServerEngine.OnRoute += OnRoute;
+				WebServerEngine.OnError += (engine, e) => Log.Error(e.Exception, "{Message}", e.Message);
+				WebServerEngine.OnInfo += (engine, e) => Log.Information("{Message}", e.Message);
 				WebServerEngine.Start(System.Net.IPAddress.Parse("0.0.0.0"), port, 5);
 			}
 		}
@@ -257,7 +259,7 @@ namespace Plugin.EvbeNor.App.Handlers
 				{
 					var orderId = args.RequestParams.GetParam("orderId", Guid.Empty);
 					var anonymousGuestName = args.RequestParams.GetParam("guest", string.Empty);
-					var anonymousGuestPhone = args.RequestParams.GetParam("guest", (string)null) ??
+					var anonymousGuestPhone = args.RequestParams.GetParam("key", (string)null) ??
 					                          PluginContext.ConnectionConfig.Key;
 					AddGuestAction(clientSocket, orderId, anonymousGuestName, anonymousGuestPhone, requestId);
 				}

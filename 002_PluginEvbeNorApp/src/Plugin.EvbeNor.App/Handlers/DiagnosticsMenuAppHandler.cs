@@ -7,6 +7,7 @@ using Plugin.EvbeNor.App.Extensions;
 using Plugin.EvbeNor.App.Helpers;
 using Plugin.EvbeNor.App.Models;
 using Plugin.EvbeNor.App.Wpf.Views;
+using RestSharp;
 using Serilog;
 
 namespace Plugin.EvbeNor.App.Handlers
@@ -138,7 +139,7 @@ namespace Plugin.EvbeNor.App.Handlers
             };
             try
             {
-                var restClient = new RestSharp.RestClient(PluginContext.BeInTouchConfig.Server);
+                var restClient = new RestSharp.RestClient(PluginContext.EvbeNorConfig.Server);
                 var restRequest = new RestSharp.RestRequest("/", RestSharp.Method.Get);
 
                 var response = restClient.Execute(restRequest);
@@ -162,7 +163,7 @@ namespace Plugin.EvbeNor.App.Handlers
         /// </summary>
         private DiagnosticsItem DiagnosticBitToken()
         {
-            BeInTouchConnectHelper.ClearConnect();
+            EvbeNorConnectHelper.ClearConnect();
             var bitToken = new DiagnosticsItem
             {
                 Name = BitTokenString,
@@ -171,7 +172,7 @@ namespace Plugin.EvbeNor.App.Handlers
             };
             try
             {
-                var response = BeInTouchConnectHelper.Connect();
+                var response = EvbeNorConnectHelper.Connect();
                 if (response.IsSuccess == false)
                 {
                     bitToken.Status = DiagnosticsStatus.Error;

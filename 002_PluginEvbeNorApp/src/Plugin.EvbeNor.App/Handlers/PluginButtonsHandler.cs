@@ -7,6 +7,7 @@ namespace Plugin.EvbeNor.App.Handlers
 
     using Plugin.EvbeNor.App.Helpers;
     using Plugin.EvbeNor.App.Wpf.Views.Configs;
+    using PluginContext = Plugin.EvbeNor.App.PluginContext;
 
     using Serilog;
 

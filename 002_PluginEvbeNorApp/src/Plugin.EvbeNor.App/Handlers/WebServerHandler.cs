@@ -10,7 +10,7 @@ namespace Plugin.EvbeNor.App.Handlers
     using System.Text.RegularExpressions;
     using System.Threading;
 
-    using Clients.BeInTouch.Helpers;
+    using Clients.EvbeNor.Helpers;
     using Clients.IikoCard.Pos;
     using Clients.IikoCard.Pos.Exceptions;
     using Clients.IikoCard.Pos.Interfaces;
@@ -21,6 +21,7 @@ namespace Plugin.EvbeNor.App.Handlers
     using Plugin.EvbeNor.App.Extensions.Order;
     using Plugin.EvbeNor.App.Interfaces;
     using Plugin.EvbeNor.App.Models;
+    using PluginContext = Plugin.EvbeNor.App.PluginContext;
 
     using RestSharp;
 
@@ -507,7 +508,7 @@ namespace Plugin.EvbeNor.App.Handlers
         {
             try
             {
-                Clients.BeInTouch.Models.PaymentLimit bitLimits = order.GetPaymentLimit();
+                Clients.EvbeNor.Models.PaymentLimit bitLimits = order.GetPaymentLimit();
                 Clients.IikoCard.Pos.Models.PaymentLimit iikoCardLimits = new Clients.IikoCard.Pos.Models.PaymentLimit
                 {
                     MaxSum = bitLimits.MaxSum,

@@ -115,7 +115,7 @@ namespace Plugin.EvbeNor.App.Workers
 						.ToList();
 
 				var tokenRule = new BitTokenValidationRule();
-				if (!tokenRule.Validate(PluginContext.BeInTouchConfig.Token).IsValid)
+				if (!tokenRule.Validate(PluginContext.EvbeNorConfig.Token).IsValid)
 				{
 					return;
 				}

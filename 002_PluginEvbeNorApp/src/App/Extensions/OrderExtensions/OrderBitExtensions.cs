@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Clients.BeInTouch.Models;
+using Clients.EvbeNor.Models;
 using Resto.Front.Api.Data.Orders;
 using Serilog;
 
@@ -63,9 +63,9 @@ namespace Plugin.EvbeNor.App.Extensions.Order
             }
         }
 
-        public static Clients.BeInTouch.Models.Order ToBitOrder(this IOrder order, IClient client)
+        public static Clients.EvbeNor.Models.Order ToBitOrder(this IOrder order, IClient client)
         {
-            var bitOrder = new Clients.BeInTouch.Models.Order(order)
+            var bitOrder = new Clients.EvbeNor.Models.Order(order)
             {
                 BillCode = order.GetBillCode(),
                 IsBonusesSpend = order.GetIsBonusesSpend(),

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Clients.BeInTouch.Models;
+using Clients.EvbeNor.Models;
 using Clients.IikoCard.Pos.Enum;
 using Clients.IikoCard.Pos.Models;
 using Newtonsoft.Json;

@@ -22,7 +22,7 @@ namespace Plugin.EvbeNor.App.Helpers.Config
             {
                 var connectionResult = EvbeNorConnectHelper.Connect();
 
-                if (connectionResult == null)
+                if (connectionResult == null || !connectionResult.IsSuccess)
                 {
                     config.Enable = false;
                     return config;

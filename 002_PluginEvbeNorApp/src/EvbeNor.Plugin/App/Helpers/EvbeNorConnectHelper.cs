@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using System.Net;
 using Clients.EvbeNor.Models;
+using LazyCache;
 using RestSharp;
 using Serilog;
 

@@ -1,0 +1,8 @@
+namespace Plugin.EvbeNor.App.Enums
+{
+    public enum DiagnosticsStatus
+    {
+        Success,
+        Error
+    }
+}

@@ -1,0 +1,6 @@
+namespace Plugin.EvbeNor.App.Interfaces
+{
+    public interface IEvbeNorConfig
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Plugin.EvbeNor.App.Interfaces
+{
+    public interface IPosConfig
+    {
+        bool? IsEnabled { get; }
+
+        Guid WalletId { get; }
+    }
+}
