@@ -6,6 +6,8 @@ using Clients.EvbeNor.Interfaces;
 using Clients.IikoCard.Pos;
 using Clients.IikoCard.Pos.Interfaces;
 using LazyCache;
+using LazyCache.Providers;
+using Microsoft.Extensions.Caching.Memory;
 using Ninject;
 using Plugin.EvbeNor.App.Handlers;
 using Plugin.EvbeNor.App.Helpers;
@@ -91,7 +93,7 @@ namespace Plugin.EvbeNor.App
         internal static void Initialize()
         {
             Registry = new RegistryHelper();
-            AppCache = new CachingService();
+            AppCache = new CachingService(new MemoryCacheProvider(new MemoryCache(new MemoryCacheOptions())));
             BlobCache = new InMemoryBlobCache();
             Kernel = new StandardKernel();
             Kernel.Bind<IActionClient>().ToMethod(ctx => new ActionClient(EvbeNorConfig.ToEvbeNorSettings()));
