@@ -115,6 +115,9 @@ namespace Stubs.Front
 
         public User Cashier { get; set; }
 
+        /// <summary>The open time that new orders take (a host option for the workers' age rules); null: now.</summary>
+        public DateTime? NewOrdersOpenTime { get; set; }
+
         public ViewManager ViewManager { get; }
 
         public ReceiptPrinter ReceiptPrinter { get; }
@@ -742,7 +745,7 @@ namespace Stubs.Front
                 Number = ++_lastNumber,
                 Status = OrderStatus.New,
                 Waiter = Cashier,
-                OpenTime = DateTime.Now,
+                OpenTime = NewOrdersOpenTime ?? DateTime.Now,
                 IsDelivery = isDelivery
             };
         }

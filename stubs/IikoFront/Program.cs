@@ -140,10 +140,10 @@ namespace IikoFront
                     Show(Order(w[1]));
                     break;
                 case "checkin":
-                    Console.WriteLine($"transaction {BitCloud.Current.CheckIn(Order(w[1]).Id, w[2])}");
+                    Console.WriteLine($"transaction {BitCloud.Current.CheckIn(OrderId(w[1]), w[2])}");
                     break;
                 case "spend":
-                    Console.WriteLine($"transaction {BitCloud.Current.BonusesSpend(Order(w[1]).Id)}");
+                    Console.WriteLine($"transaction {BitCloud.Current.BonusesSpend(OrderId(w[1]))}");
                     break;
                 case "pos":
                     BitCloud.Current.UpdatePosProperties(w[1], int.Parse(w[2]), w[3], w[4], bool.Parse(w[5]));
@@ -173,6 +173,9 @@ namespace IikoFront
                 : _front.GetOrderByNumber(int.Parse(key));
             return order ?? throw new ArgumentException($"no order {key}");
         }
+
+        // the cloud may name an order that the front no longer has, e.g. the parent of a split order
+        private static Guid OrderId(string key) => Guid.TryParse(key, out var id) ? id : Order(key).Id;
 
         private static void Print(IOrder order) =>
             Console.WriteLine($"order {order.Number} {order.Id} {order.Status} revision {order.Revision} sum {Sum(order)}");
