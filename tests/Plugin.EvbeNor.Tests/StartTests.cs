@@ -30,9 +30,15 @@ namespace Plugin.EvbeNor.Tests
         }
 
         [Fact]
-        public void AnUnknownTokenLeavesTheConnectionDisabledAndTheServerRefusing()
+        public void AnUnknownTokenDisablesTheConnectionAndTheServerRefuses()
         {
-            using (var run = new PluginRun("unknown-token"))
+            string configs;
+            using (var connected = new PluginRun())
+            {
+                configs = connected.ConfigsDirectory;
+            }
+
+            using (var run = new PluginRun("unknown-token", configs))
             {
                 Assert.False(PluginContext.ConnectionConfig.Enable);
                 Assert.Equal(HttpStatusCode.Forbidden, run.Get("/orders?token=unknown-token", false).Status);

@@ -58,9 +58,9 @@ namespace Plugin.EvbeNor.Tests
 
         public EvbeNorPlugin Plugin { get; }
 
-        public PluginRun(string token = World.Token)
+        public PluginRun(string token = World.Token, string configsDirectory = null)
         {
-            ConfigsDirectory = World.NewConfigsDirectory();
+            ConfigsDirectory = configsDirectory ?? World.NewConfigsDirectory();
             Directory.CreateDirectory(ConfigsDirectory);
             Port = World.FreePort();
             File.WriteAllText(Path.Combine(ConfigsDirectory, "bit_plugin_config.xml"), $"<EvbeNorConfig><Token>{token}</Token></EvbeNorConfig>");
