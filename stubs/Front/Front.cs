@@ -549,12 +549,7 @@ namespace Stubs.Front
 
                 for (var part = 0; part < parts; part++)
                 {
-                    var child = NewState(state.IsDelivery);
-                    child.Table = state.Table;
-                    child.Waiter = state.Waiter;
-                    child.Client = state.Client;
-                    child.Phone = state.Phone;
-                    child.CustomerIds = state.CustomerIds.ToList();
+                    var child = NewChildState(state);
                     child.Items = state.Items.Where((item, index) => index % parts == part).ToList();
                     if (part == 0)
                     {
@@ -573,6 +568,17 @@ namespace Stubs.Front
             Info($"Order {parent.Number} split into {string.Join(", ", children.Select(child => child.Number))}");
             _orderSplittedByCashRegisters.Raise((parent, children.Select(child => child.Id).ToArray(), Cashier));
             return children.Select(child => (IOrder)child.Snapshot).ToList();
+        }
+
+        private OrderState NewChildState(OrderState state)
+        {
+            var child = NewState(state.IsDelivery);
+            child.Table = state.Table;
+            child.Waiter = state.Waiter;
+            child.Client = state.Client;
+            child.Phone = state.Phone;
+            child.CustomerIds = state.CustomerIds.ToList();
+            return child;
         }
 
         public void Delete(Guid orderId)
@@ -605,12 +611,7 @@ namespace Stubs.Front
                     throw new InvalidOperationException($"Order {state.Number} is not a closed order, it cannot be storned.");
                 }
 
-                var child = NewState(state.IsDelivery);
-                child.Table = state.Table;
-                child.Waiter = state.Waiter;
-                child.Client = state.Client;
-                child.Phone = state.Phone;
-                child.CustomerIds = state.CustomerIds.ToList();
+                var child = NewChildState(state);
                 child.Items = state.Items
                     .Select(item => new OrderProductItem
                     {
