@@ -37,8 +37,7 @@ namespace Stubs.Front
                 Id = Guid.NewGuid(),
                 Type = paymentType,
                 Sum = sum,
-                IsPrepay = false,
-                AdditionalData = additionalData
+                IsPrepay = false
             })));
         }
 

@@ -336,8 +336,6 @@ namespace Stubs.Front
                 Commit(state);
                 printed = new PrintedCheque
                 {
-                    OrderId = state.Id,
-                    OrderNumber = state.Number,
                     AfterFooters = footers,
                     Text = RenderCheque(state, footers)
                 };

@@ -88,8 +88,6 @@ namespace Stubs.Front
         public decimal Sum { get; internal set; }
 
         public bool IsPrepay { get; internal set; }
-
-        public PaymentItemAdditionalData AdditionalData { get; internal set; }
     }
 
     public class OrderProductItem : IOrderProductItem
@@ -183,10 +181,6 @@ namespace Stubs.Front
 
     public class PrintedCheque
     {
-        public Guid OrderId { get; internal set; }
-
-        public int OrderNumber { get; internal set; }
-
         public IReadOnlyList<XElement> AfterFooters { get; internal set; }
 
         public string Text { get; internal set; }

@@ -13,12 +13,6 @@ namespace Plugin.EvbeNor.Tests
         private const string Ivan = "+79001112233"; // Бонусы 120
         private const string Maria = "79004445566"; // Бонусы 1000
 
-        private static BitCloud.ReceivedItem Reply(PluginRun run, Guid transactionId) =>
-            run.Cloud.Received.Single(item => item.TransactionId == transactionId);
-
-        private static string Ext(PluginRun run, Guid orderId, string key) =>
-            run.Front.GetExternalData(orderId).TryGetValue(key, out var value) ? value : null;
-
         [Fact]
         public void CheckInAddsTheGuestReservesPointsSendsLimitAndGuestAndReplies()
         {
@@ -28,11 +22,11 @@ namespace Plugin.EvbeNor.Tests
 
                 var transaction = run.Cloud.CheckIn(order.Id, Ivan);
 
-                var reply = Reply(run, transaction);
+                var reply = run.Reply(transaction);
                 Assert.Equal("check_in_info", reply.Kind);
                 Assert.Equal("{\"bonus_balance\":120.0}", reply.Text);
                 Assert.Equal(run.Front.Clients[0].Id, run.Front.GetOrderById(order.Id).CustomerIds.Single());
-                Assert.Equal("{\"data\":120.0}", Ext(run, order.Id, "PointsReserve"));
+                Assert.Equal("{\"data\":120.0}", run.ExternalData(order.Id, "PointsReserve"));
                 Assert.Contains(run.Cloud.Received, item => item.Kind == "bonus_limit" && item.OrderId == order.Id && item.Text == "120.0");
                 Assert.Contains(run.Cloud.Received, item => item.Kind == "guest" && item.OrderId == order.Id && item.Text == Ivan);
             }
@@ -46,9 +40,9 @@ namespace Plugin.EvbeNor.Tests
                 var order = run.Front.CreateOrder(("Борщ", 1m));
                 var unknownOrder = Guid.NewGuid();
 
-                var unknownPhone = Reply(run, run.Cloud.CheckIn(order.Id, "+70000000000"));
-                var checkInUnknownOrder = Reply(run, run.Cloud.CheckIn(unknownOrder, Ivan));
-                var spendUnknownOrder = Reply(run, run.Cloud.BonusesSpend(unknownOrder));
+                var unknownPhone = run.Reply(run.Cloud.CheckIn(order.Id, "+70000000000"));
+                var checkInUnknownOrder = run.Reply(run.Cloud.CheckIn(unknownOrder, Ivan));
+                var spendUnknownOrder = run.Reply(run.Cloud.BonusesSpend(unknownOrder));
 
                 Assert.Equal("check_in_exception", unknownPhone.Kind);
                 Assert.Contains("InvalidOperationException", unknownPhone.Text);
@@ -74,9 +68,9 @@ namespace Plugin.EvbeNor.Tests
                 var spend = run.Cloud.BonusesSpend(order.Id);
                 var spendParent = run.Cloud.BonusesSpend(parent.Id);
 
-                Assert.Equal("bonuses_spend_info", Reply(run, spend).Kind);
+                Assert.Equal("bonuses_spend_info", run.Reply(spend).Kind);
                 Assert.True(run.Front.GetOrderById(order.Id).CheckWithBonuses());
-                Assert.Equal("bonuses_spend_info", Reply(run, spendParent).Kind);
+                Assert.Equal("bonuses_spend_info", run.Reply(spendParent).Kind);
                 Assert.All(children, child => Assert.True(run.Front.GetOrderById(child.Id).CheckWithBonuses()));
             }
         }
@@ -90,10 +84,10 @@ namespace Plugin.EvbeNor.Tests
 
                 run.Cloud.UpdatePosProperties("127.0.0.1", 7001, "pos-4217", "wrong", true);
                 Assert.Equal("wrong", PluginContext.PosConfig.Password);
-                Assert.Equal("{\"bonus_balance\":0.0}", Reply(run, run.Cloud.CheckIn(order.Id, Maria)).Text);
+                Assert.Equal("{\"bonus_balance\":0.0}", run.Reply(run.Cloud.CheckIn(order.Id, Maria)).Text);
 
                 run.Cloud.UpdatePosProperties("127.0.0.1", 7001, "pos-4217", "pos-secret", true);
-                Assert.Equal("{\"bonus_balance\":270.0}", Reply(run, run.Cloud.CheckIn(order.Id, Maria)).Text);
+                Assert.Equal("{\"bonus_balance\":270.0}", run.Reply(run.Cloud.CheckIn(order.Id, Maria)).Text);
             }
         }
     }

@@ -16,9 +16,6 @@ namespace Plugin.EvbeNor.Tests
         private const string Ivan = "+79001112233"; // Бонусы 120
         private const string Maria = "79004445566"; // Бонусы 1000
 
-        private static string Ext(PluginRun run, Guid orderId, string key) =>
-            run.Front.GetExternalData(orderId).TryGetValue(key, out var value) ? value : null;
-
         private static IOrder Order(PluginRun run, params string[] products) =>
             run.Front.CreateOrder(products.Select(item => (item, 1m)).ToArray());
 
@@ -33,9 +30,9 @@ namespace Plugin.EvbeNor.Tests
                 run.Front.AddGuest(order.Id, Ivan);
                 run.Front.Bill(order.Id);
 
-                World.WaitFor(() => Ext(run, order.Id, "MainPaymentLimit") != null);
-                Assert.Equal("{\"data\":{\"MinSum\":0.0,\"MaxSum\":270.0}}", Ext(run, order.Id, "MainPaymentLimit"));
-                Assert.Equal("{\"data\":120.0}", Ext(run, order.Id, "ClientBalance"));
+                World.WaitFor(() => run.ExternalData(order.Id, "MainPaymentLimit") != null);
+                Assert.Equal("{\"data\":{\"MinSum\":0.0,\"MaxSum\":270.0}}", run.ExternalData(order.Id, "MainPaymentLimit"));
+                Assert.Equal("{\"data\":120.0}", run.ExternalData(order.Id, "ClientBalance"));
             }
         }
 
@@ -48,14 +45,14 @@ namespace Plugin.EvbeNor.Tests
                 var offPos = Order(run, "Борщ");
                 run.Front.Bill(offPos.Id);
                 World.WaitFor(() => Logged(run, "POS отключен"));
-                Assert.Null(Ext(run, offPos.Id, "MainPaymentLimit"));
+                Assert.Null(run.ExternalData(offPos.Id, "MainPaymentLimit"));
 
                 run.Cloud.UpdatePosProperties("127.0.0.1", 7001, "pos-4217", "pos-secret", true);
                 PluginContext.PosConfig.WalletId = Guid.NewGuid();
                 var unknownWallet = Order(run, "Борщ");
                 run.Front.Bill(unknownWallet.Id);
-                World.WaitFor(() => Ext(run, unknownWallet.Id, "MainPaymentLimit") != null);
-                Assert.Equal("{\"data\":{\"MinSum\":0.0,\"MaxSum\":0.0}}", Ext(run, unknownWallet.Id, "MainPaymentLimit"));
+                World.WaitFor(() => run.ExternalData(unknownWallet.Id, "MainPaymentLimit") != null);
+                Assert.Equal("{\"data\":{\"MinSum\":0.0,\"MaxSum\":0.0}}", run.ExternalData(unknownWallet.Id, "MainPaymentLimit"));
             }
         }
 
@@ -99,14 +96,14 @@ namespace Plugin.EvbeNor.Tests
                 Assert.Equal(children.Select(item => item.Id).OrderBy(id => id), parent.Id.GetChildOrders().Select(item => item.Id).OrderBy(id => id));
 
                 var checkIn = run.Cloud.CheckIn(parent.Id, Maria);
-                var reply = run.Cloud.Received.Single(item => item.TransactionId == checkIn);
+                var reply = run.Reply(checkIn);
                 Assert.Equal("check_in_info", reply.Kind);
                 Assert.Equal("{\"bonus_balance\":300.0}", reply.Text); // 0.3 * 800 + 0.3 * 200
-                Assert.Equal(new[] { "{\"data\":240.0}", "{\"data\":60.0}" }, children.Select(item => Ext(run, item.Id, "PointsReserve")));
+                Assert.Equal(new[] { "{\"data\":240.0}", "{\"data\":60.0}" }, children.Select(item => run.ExternalData(item.Id, "PointsReserve")));
 
                 var spend = run.Cloud.BonusesSpend(parent.Id);
-                Assert.Equal("bonuses_spend_info", run.Cloud.Received.Single(item => item.TransactionId == spend).Kind);
-                Assert.All(children, item => Assert.Equal("{\"data\":true}", Ext(run, item.Id, "WithBonuses")));
+                Assert.Equal("bonuses_spend_info", run.Reply(spend).Kind);
+                Assert.All(children, item => Assert.Equal("{\"data\":true}", run.ExternalData(item.Id, "WithBonuses")));
             }
         }
 
@@ -141,7 +138,7 @@ namespace Plugin.EvbeNor.Tests
 
                 var unmarked = run.Front.CreateOrder(("Пельмени", 2m));
                 run.Cloud.CheckIn(unmarked.Id, Maria);
-                Assert.NotNull(Ext(run, unmarked.Id, "PointsReserve"));
+                Assert.NotNull(run.ExternalData(unmarked.Id, "PointsReserve"));
                 Assert.DoesNotContain(run.Front.Pay(unmarked.Id).Payments, item => item.Type.Name == "Бонусы BeInTouch");
             }
         }

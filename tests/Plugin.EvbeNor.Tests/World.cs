@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -84,6 +85,14 @@ namespace Plugin.EvbeNor.Tests
                 return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
             }
         }
+
+        /// <summary>The order's external data under a key, as the front keeps it; null when none.</summary>
+        public string ExternalData(Guid orderId, string key) =>
+            Front.GetExternalData(orderId).TryGetValue(key, out var value) ? value : null;
+
+        /// <summary>The cloud's record of the plug-in's reply to a cable transaction.</summary>
+        public BitCloud.ReceivedItem Reply(Guid transactionId) =>
+            Cloud.Received.Single(item => item.TransactionId == transactionId);
 
         public void Dispose() => Plugin.Dispose();
     }
