@@ -505,24 +505,13 @@ namespace Stubs.Front
                 throw new InvalidOperationException($"Order {order.Number} is {order.Status}, it cannot be paid.");
             }
 
-            _navigatingToPaymentScreen.Raise((order, PointOfSale, this, ViewManager, new PaymentScreenContext()));
+            OpenPaymentScreen(orderId, 0);
 
             Order closed;
             lock (_sync)
             {
                 var state = FindOpenState(orderId);
-                var rest = state.Items.Where(item => !item.Deleted).Sum(item => item.Price * item.Amount) - state.Payments.Sum(item => item.Sum);
-                if (rest > 0)
-                {
-                    state.Payments.Add(new PaymentItem
-                    {
-                        Id = Guid.NewGuid(),
-                        Type = PaymentTypes.First(type => type.Kind == "Cash"),
-                        Sum = rest,
-                        IsPrepay = false
-                    });
-                }
-
+                AddCash(state, state.Items.Where(item => !item.Deleted).Sum(item => item.Price * item.Amount) - state.Payments.Sum(item => item.Sum));
                 state.Status = OrderStatus.Closed;
                 state.CloseTime = DateTime.Now;
                 Commit(state);
@@ -531,6 +520,31 @@ namespace Stubs.Front
 
             Info($"Order {closed.Number} closed, paid: {string.Join(", ", closed.Payments.Select(item => $"{item.Type.Name} {item.Sum.ToString(CultureInfo.InvariantCulture)}"))}");
             return closed;
+        }
+
+        /// <summary>The cashier opens the payment screen, enters a cash payment, and goes back without closing the order.</summary>
+        public IOrder OpenPaymentScreen(Guid orderId, decimal cash)
+        {
+            _navigatingToPaymentScreen.Raise((GetOrderById(orderId), PointOfSale, this, ViewManager, new PaymentScreenContext()));
+            lock (_sync)
+            {
+                var state = FindOpenState(orderId);
+                if (cash > 0)
+                {
+                    AddCash(state, cash);
+                    Commit(state);
+                }
+
+                return state.Snapshot;
+            }
+        }
+
+        private void AddCash(OrderState state, decimal sum)
+        {
+            if (sum > 0)
+            {
+                state.Payments.Add(new PaymentItem { Id = Guid.NewGuid(), Type = PaymentTypes.First(type => type.Kind == "Cash"), Sum = sum, IsPrepay = false });
+            }
         }
 
         public IReadOnlyList<IOrder> Split(Guid orderId, int parts)

@@ -13,9 +13,9 @@ namespace IikoFront
 {
     public static class Program
     {
-        private const string Usage = "commands: order P[*N]..., delivery PHONE P[*N]..., guest ORDER PHONE, bill ORDER, pay ORDER, split ORDER N, "
+        private const string Usage = "commands: order P[*N]..., delivery PHONE P[*N]..., guest ORDER PHONE, bill ORDER, payscreen ORDER CASH, pay ORDER, split ORDER N, "
             + "delete ORDER, storno ORDER, session open|close, menu, press N, orders, show ORDER, checkin ORDER PHONE, spend ORDER, "
-            + "pos ADDRESS PORT LOGIN PASSWORD ENABLED, encrypt TEXT, received, quit";
+            + "pos ADDRESS PORT LOGIN PASSWORD ENABLED, cloud on|off, encrypt TEXT, received, quit";
 
         private static Stubs.Front.Front _front;
 
@@ -105,6 +105,9 @@ namespace IikoFront
                     var billed = _front.Bill(Order(w[1]).Id);
                     Print(billed);
                     break;
+                case "payscreen":
+                    Print(_front.OpenPaymentScreen(Order(w[1]).Id, decimal.Parse(w[2], CultureInfo.InvariantCulture)));
+                    break;
                 case "pay":
                     Print(_front.Pay(Order(w[1]).Id));
                     break;
@@ -148,6 +151,10 @@ namespace IikoFront
                 case "pos":
                     BitCloud.Current.UpdatePosProperties(w[1], int.Parse(w[2]), w[3], w[4], bool.Parse(w[5]));
                     Console.WriteLine("pos properties sent");
+                    break;
+                case "cloud":
+                    BitCloud.Current.Offline = w[1] == "off";
+                    Console.WriteLine($"cloud {w[1]}");
                     break;
                 case "encrypt":
                     Console.WriteLine(BitCloud.Current.Encrypt(line.Substring(line.IndexOf("encrypt", StringComparison.Ordinal) + 7).Trim()));

@@ -84,6 +84,7 @@ namespace Plugin.EvbeNor.Tests
 
                 run.Cloud.UpdatePosProperties("127.0.0.1", 7001, "pos-4217", "wrong", true);
                 Assert.Equal("wrong", PluginContext.PosConfig.Password);
+                Assert.DoesNotContain(run.Front.LogLines, line => line.Contains("wrong"));
                 Assert.Equal("{\"bonus_balance\":0.0}", run.Reply(run.Cloud.CheckIn(order.Id, Maria)).Text);
 
                 run.Cloud.UpdatePosProperties("127.0.0.1", 7001, "pos-4217", "pos-secret", true);

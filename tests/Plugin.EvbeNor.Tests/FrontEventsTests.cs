@@ -140,6 +140,14 @@ namespace Plugin.EvbeNor.Tests
                 run.Cloud.CheckIn(unmarked.Id, Maria);
                 Assert.NotNull(run.ExternalData(unmarked.Id, "PointsReserve"));
                 Assert.DoesNotContain(run.Front.Pay(unmarked.Id).Payments, item => item.Type.Name == "Бонусы BeInTouch");
+
+                // back from the payment screen with the bonus payment and some cash: the next visit keeps the cash and adds the bonus again
+                var back = run.Front.CreateOrder(("Пельмени", 2m));
+                run.Cloud.CheckIn(back.Id, Maria);
+                run.Cloud.BonusesSpend(back.Id);
+                run.Front.OpenPaymentScreen(back.Id, 100m);
+                Assert.Equal(new[] { "Бонусы BeInTouch 270", "Наличные 100", "Наличные 530" },
+                    run.Front.Pay(back.Id).Payments.Select(item => $"{item.Type.Name} {item.Sum:0}").OrderBy(item => item));
             }
         }
 

@@ -136,11 +136,13 @@ namespace Plugin.EvbeNor.Tests
 
                 Assert.Equal(505, (int)Ok(run, $"/get_bonus_limits?orderId={order.Id}")["paymentLimit"]["BonusesStatus"]);
 
+                run.Cloud.CheckIn(order.Id, "+79004445566");
                 run.Front.Bill(order.Id);
                 var limits = Ok(run, $"/get_bonus_limits?orderId={order.Id}")["paymentLimit"];
                 Assert.Equal(200, (int)limits["BonusesStatus"]);
                 Assert.Equal(200, (int)limits["DepositStatus"]);
-                Assert.Equal(900m, (decimal)limits["BonusesMaxSum"]); // read with the deposit wallet, as the code does
+                Assert.Equal(900m, (decimal)limits["DepositMaxSum"]);
+                Assert.Equal(270m, (decimal)limits["BonusesMaxSum"]); // the guest's points reserve
             }
         }
 
@@ -154,7 +156,7 @@ namespace Plugin.EvbeNor.Tests
                 Assert.Equal((int)OrderStatus.Bill, (int)Ok(run, $"/set_order_to_bill?orderId={order.Id}")["order"]["Status"]);
                 Assert.Equal(OrderStatus.Bill, run.Front.GetOrderById(order.Id).Status);
                 Assert.Equal(HttpStatusCode.BadRequest, run.Get($"/set_order_to_bill?orderId={order.Id}").Status);
-                Assert.Equal(HttpStatusCode.InternalServerError, run.Get($"/set_order_to_bill?orderId={Guid.NewGuid()}").Status);
+                Assert.Equal(HttpStatusCode.NotFound, run.Get($"/set_order_to_bill?orderId={Guid.NewGuid()}").Status);
             }
         }
 

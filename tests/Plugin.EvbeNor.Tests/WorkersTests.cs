@@ -34,7 +34,7 @@ namespace Plugin.EvbeNor.Tests
         }
 
         [Fact]
-        public void SendOrdersWorkerSendsEachRevisionOlderThan20sOnceWithGuestAndBonusLimit()
+        public void SendOrdersWorkerSendsEachRevisionOlderThan20sOnceTheCloudTakesItWithGuestAndBonusLimit()
         {
             using (var run = new PluginRun())
             {
@@ -48,6 +48,9 @@ namespace Plugin.EvbeNor.Tests
                 var revision = run.Front.GetOrderById(order.Id).Revision;
                 var before = run.Cloud.Received.Count;
 
+                run.Cloud.Offline = true; // no answer: the revision is tried again at the next tick
+                worker.Elapsed();
+                run.Cloud.Offline = false;
                 worker.Elapsed();
                 worker.Elapsed();
 

@@ -16,13 +16,13 @@ namespace Plugin.Extension.LogEventSinks
         public void Emit(LogEvent logEvent)
         {
             var message = logEvent.RenderMessage(_formatProvider);
-            if (logEvent.Level == LogEventLevel.Error && logEvent.Exception != null)
+            if (logEvent.Level >= LogEventLevel.Error && logEvent.Exception != null)
             {
                 PluginContext.Log.Error(message, logEvent.Exception);   
                 return;
             }
             
-            if (logEvent.Level == LogEventLevel.Error)
+            if (logEvent.Level >= LogEventLevel.Error)
             {
                 PluginContext.Log.Error(message);
                 return;

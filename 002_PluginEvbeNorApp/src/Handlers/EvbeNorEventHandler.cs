@@ -56,7 +56,7 @@ namespace Plugin.EvbeNor.App.Handlers
 				Login = data.PosLogin,
 				Password = data.PosPassword
 			};
-			Log.Information("Перезапуск PosApi с новыми параметрами: {@Data}", data);
+			Log.Information("Перезапуск PosApi с новыми параметрами: {PosAddress}:{PosPort}, включен: {PosEnabled}, логин: {PosLogin}", data.PosAddress, data.PosPort, data.PosEnabled, data.PosLogin);
 		}
 
 		private void OnBonusesSpend((Guid TransactionId, Guid OrderId) arg)

@@ -94,6 +94,9 @@ namespace Stubs.Clouds
 
         public List<Restaurant> Restaurants { get; }
 
+        /// <summary>When set, the cloud can't be reached: requests get no answer (status 0) and nothing is recorded.</summary>
+        public bool Offline { get; set; }
+
         public Restaurant TheRestaurant => Restaurants.First();
 
         public IReadOnlyList<ReceivedItem> Received
@@ -304,6 +307,11 @@ namespace Stubs.Clouds
 
         private HttpStatusCode Accept(string token, string kind, Guid? orderId, string text)
         {
+            if (Offline)
+            {
+                return 0;
+            }
+
             var refused = FindRestaurant(token) == null;
             Record(kind, refused, orderId, null, text);
             return refused ? HttpStatusCode.Unauthorized : HttpStatusCode.OK;

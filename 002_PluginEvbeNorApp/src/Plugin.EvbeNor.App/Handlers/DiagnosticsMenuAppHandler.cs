@@ -139,7 +139,7 @@ namespace Plugin.EvbeNor.App.Handlers
             };
             try
             {
-                var restClient = new RestSharp.RestClient(PluginContext.EvbeNorConfig.Server);
+                using var restClient = new RestSharp.RestClient(PluginContext.EvbeNorConfig.Server);
                 var restRequest = new RestSharp.RestRequest("/", RestSharp.Method.Get);
 
                 var response = restClient.Execute(restRequest);

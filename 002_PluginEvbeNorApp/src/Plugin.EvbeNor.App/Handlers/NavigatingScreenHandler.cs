@@ -44,7 +44,7 @@ namespace Plugin.EvbeNor.App.Handlers
                     return;
                 }
 
-                if (arg.order.Payments.Any(item => item.Type.Id == iikoCard.Id))
+                if (arg.order.TryGetCurrentVersion()?.Payments.Any(item => item.Type.Id == iikoCard.Id) == true)
                 {
                     Log.Information("Оплата баллами не была добавлена, так как в заказе {OrderNum}:{OrderId} уже добавлен этот тип оплаты.", arg.order.Number, arg.order.Id);
                     return;
@@ -72,7 +72,7 @@ namespace Plugin.EvbeNor.App.Handlers
                 if (order.Payments.Any(item => item.Type.Id == paymentType))
                 {
                     var editSession = operationService.CreateEditSession();
-                    order.Payments.ToList().ForEach(item => { editSession.DeletePaymentItem(item, order); });
+                    order.Payments.Where(item => item.Type.Id == paymentType).ToList().ForEach(item => { editSession.DeletePaymentItem(item, order); });
                     operationService.SubmitChanges(editSession, PluginContext.Credentials);
                 }
             }
@@ -99,7 +99,7 @@ namespace Plugin.EvbeNor.App.Handlers
         {
             var value = new Resto.Front.Api.Data.Payments.IikoCard51PaymentItemAdditionalData
             {
-                Credential = order.GetCustomer(operation).Phones.FirstOrDefault(item => item.IsMain).Value,
+                Credential = order.GetCustomer(operation).Phones.FirstOrDefault(item => item.IsMain)?.Value,
                 SearchScope = Resto.Front.Api.Data.Payments.IikoCard51SearchScope.DMC
             };
             order = order.TryGetCurrentVersion();

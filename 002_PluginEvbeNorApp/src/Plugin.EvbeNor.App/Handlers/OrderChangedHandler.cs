@@ -108,7 +108,7 @@ namespace Plugin.EvbeNor.App.Handlers
                         var res = PluginContext.OrdersClient.DeleteOrder(orderId);
                         if (res.IsSuccessful)
                         {
-                            DeletedOrdersIds.Add(orderId);
+                            lock (DeletedOrdersIds) DeletedOrdersIds.Add(orderId);
                         }
                     });
                 }

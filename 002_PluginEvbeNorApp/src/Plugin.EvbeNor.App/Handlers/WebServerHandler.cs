@@ -395,7 +395,7 @@ namespace Plugin.EvbeNor.App.Handlers
             var credentials = PluginContext.Credentials;
             var operations = PluginContext.Operations;
 
-            IOrder order = operations.GetOrders(false, false).Single(x => x.Id == orderId);
+            IOrder order = operations.GetOrders(false, false).SingleOrDefault(x => x.Id == orderId);
 
             if (order != null && order.Status == OrderStatus.Bill) // заказ подбит
             {
@@ -559,14 +559,14 @@ namespace Plugin.EvbeNor.App.Handlers
                     Thread.Sleep(1000);
                     
                     var bitLimits = order.GetPaymentLimit();
-                    var iikoCardLimits = new Clients.IikoCard.Pos.Models.PaymentLimit
+                    var bonusesLimits = new Clients.IikoCard.Pos.Models.PaymentLimit
                     {
                         MinSum = bitLimits.MinSum,
                         MaxSum = bitLimits.MaxSum
                     };
 
                     var paymentClient = PluginContext.PaymentClient;
-                    var bonusesLimits = paymentClient.GetPaymentLimit(order.Id, PluginContext.PosConfig.DepositWalletId ?? Guid.Empty);
+                    var iikoCardLimits = paymentClient.GetPaymentLimit(order.Id, PluginContext.PosConfig.DepositWalletId ?? Guid.Empty);
 
                     if (iikoCardLimits == null)
                     {

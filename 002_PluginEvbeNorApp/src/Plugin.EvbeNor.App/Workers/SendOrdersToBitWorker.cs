@@ -96,6 +96,7 @@ namespace Plugin.EvbeNor.App.Workers
 				Log.Information(
 					"Order {OrderId} with revision {Revision} has been sent.",
 					order.Id, order.Revision);
+				_sendedRevisions.Add(order.Revision);
 				SuccessSentOrderAction(order, phone);
 			}
 		}
@@ -133,7 +134,6 @@ namespace Plugin.EvbeNor.App.Workers
 							"Найдена не отправленная версия ({Revision}) заказа {OrderNum}:{OrderId}", order.Revision,
 							order.Number, order.Id);
 						SentOrder(order);
-						_sendedRevisions.Add(order.Revision);
 					}
 					catch (Exception exc)
 					{

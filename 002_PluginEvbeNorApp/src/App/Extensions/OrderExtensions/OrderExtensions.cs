@@ -38,6 +38,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
             try
             {
                 var orderProductItem = orderItem as IOrderProductItem;
+                if (orderProductItem == null) return false;
                 return orderProductItem.Product.Name.Equals("Приятного аппетита", StringComparison.OrdinalIgnoreCase)
                     || orderProductItem.AssignedModifiers.Any(item => item.Product.Name.Equals("Приятного аппетита", StringComparison.OrdinalIgnoreCase));
             }

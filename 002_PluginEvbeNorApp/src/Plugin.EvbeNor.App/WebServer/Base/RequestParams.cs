@@ -17,6 +17,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
 			Route = uri.Split('?')[0];
 			if (uri.Split('?').Length <= 1)
 			{
+				_paramDict["requestId"] = requestId;
 				return;
 			}
 
@@ -33,7 +34,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
 				.ToList()
 				.ForEach(i =>
 				{
-					_paramDict.Add(i.key, i.value);
+					_paramDict[i.key] = i.value;
 				});
 
 			_paramDict["requestId"] = requestId;

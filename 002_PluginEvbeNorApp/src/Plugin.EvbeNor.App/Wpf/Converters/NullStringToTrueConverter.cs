@@ -10,9 +10,9 @@ namespace Plugin.EvbeNor.App.Wpf.Converters
 
 		public bool TryConvert(object? from, Type toType, object? conversionHint, out object result)
 		{
-			if (from is string str)
+			if (from is null || from is string)
 			{
-				result                   = string.IsNullOrWhiteSpace(str);
+				result                   = string.IsNullOrWhiteSpace(from as string);
 				return true;
 			}
 

@@ -25,8 +25,6 @@ namespace Plugin.EvbeNor.App.Helpers
 
                 if (LastLangKey != langKey)
                 {
-                    LastLangKey = langKey;
-
                     var cultureResourceDictionaryUri = new Uri(string.Format(CultureStringsResPathFormat, langKey),
                         UriKind.Relative);
 
@@ -36,6 +34,7 @@ namespace Plugin.EvbeNor.App.Helpers
                     };
 
                     LastResourceDictionary = resourceDictionary;
+                    LastLangKey = langKey;
                     return resourceDictionary;
                 }
 

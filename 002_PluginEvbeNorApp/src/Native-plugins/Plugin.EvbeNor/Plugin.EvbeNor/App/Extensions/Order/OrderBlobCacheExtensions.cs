@@ -37,7 +37,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
 
                 if (timeout.HasValue)
                 {
-                    Task.Run(() => { data = cache.GetObject<T>(cacheKey).Wait(); }, new CancellationTokenSource(TimeSpan.FromSeconds(timeout.Value)).Token).Wait();
+                    data = cache.GetObject<T>(cacheKey).Timeout(TimeSpan.FromSeconds(timeout.Value)).Wait();
                 }
                 else
                 {
