@@ -23,6 +23,7 @@ namespace Plugin.EvbeNor.Tests
                 Assert.True(PluginContext.ConnectionConfig.Enable);
                 Assert.Equal("4217", PluginContext.ConnectionConfig.RestaurantCode);
                 Assert.Equal("pos-4217", PluginContext.PosConfig.Login);
+                Assert.DoesNotContain(run.Front.LogLines, line => line.Contains("pos-secret"));
                 Assert.Equal(HttpStatusCode.OK, run.Get("/orders").Status);
             }
 

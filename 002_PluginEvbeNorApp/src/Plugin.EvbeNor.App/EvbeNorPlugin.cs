@@ -22,6 +22,7 @@ namespace Plugin.EvbeNor.App
         {
             Log.Logger = new LoggerConfiguration()
                 .MinimumLevel.Debug()
+                .Destructure.ByTransforming<Models.PosConfig>(config => new { config.LoadedWalletId, config.DemoWalletId, config.DepositWalletId, config.CredentialsString, config.IsEnabled, config.Address, config.Port, config.Login }) // the POS password stays out of the log
                 .WriteTo.IikoSink()
                 .CreateLogger();
 
