@@ -130,7 +130,7 @@ namespace Plugin.EvbeNor.App.Handlers
 				//Act[5] set the pay by bonuses limit on the check, if there is any bonus balance.
 				//If you are unlucky, throw an exception
 
-				orderIikoId.DoCheckn(guestPhone, out decimal bonusBalance);
+				orderIikoId.DoCheckin(guestPhone, out decimal bonusBalance);
 
 				try
 				{

@@ -65,14 +65,14 @@ namespace Plugin.EvbeNor.App.Handlers
             }
         }
 
-        private void TryDeleteBonuses(Resto.Front.Api.Data.Orders.IOrder order, Guid paymentType, Resto.Front.Api.IOperationService operationService)
+        private void TryDeleteBonuses(Resto.Front.Api.Data.Orders.IOrder order, Guid paymentTypeId, Resto.Front.Api.IOperationService operationService)
         {
             try
             {
-                if (order.Payments.Any(item => item.Type.Id == paymentType))
+                if (order.Payments.Any(item => item.Type.Id == paymentTypeId))
                 {
                     var editSession = operationService.CreateEditSession();
-                    order.Payments.Where(item => item.Type.Id == paymentType).ToList().ForEach(item => { editSession.DeletePaymentItem(item, order); });
+                    order.Payments.Where(item => item.Type.Id == paymentTypeId).ToList().ForEach(item => { editSession.DeletePaymentItem(item, order); });
                     operationService.SubmitChanges(editSession, PluginContext.Credentials);
                 }
             }

@@ -258,10 +258,10 @@ namespace Plugin.EvbeNor.App.Handlers
 			{
 				{
 					var orderId = args.RequestParams.GetParam("orderId", Guid.Empty);
-					var anonymousGuestName = args.RequestParams.GetParam("guest", string.Empty);
-					var anonymousGuestPhone = args.RequestParams.GetParam("key", (string)null) ??
-					                          PluginContext.ConnectionConfig.Key;
-					AddGuestAction(clientSocket, orderId, anonymousGuestName, anonymousGuestPhone, requestId);
+					var guest = args.RequestParams.GetParam("guest", string.Empty);
+					var key = args.RequestParams.GetParam("key", (string)null) ??
+					          PluginContext.ConnectionConfig.Key;
+					AddGuestAction(clientSocket, orderId, guest, key, requestId);
 				}
 			}
 			catch (Exception ex)

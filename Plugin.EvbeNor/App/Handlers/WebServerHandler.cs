@@ -359,7 +359,7 @@ namespace Plugin.EvbeNor.App.Handlers
                 return;
             }
 
-            OrderExtensions.DoCheckn(orderId, guest, out _);
+            OrderExtensions.DoCheckin(orderId, guest, out _);
 
             // пауза секунду, чтобы подтянулся чек, если есть
             Thread.Sleep(TimeSpan.FromSeconds(1));

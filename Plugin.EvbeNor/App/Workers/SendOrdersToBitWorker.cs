@@ -12,24 +12,24 @@ namespace Plugin.EvbeNor.App.Workers
 {
 	public class SendOrdersToBitWorker : BaseWorker
 	{
-		private List<int> _sendedRevisions;
+		private List<int> _sentRevisions;
 		public SendOrdersToBitWorker(TimeSpan interval, bool isRun = true)
 			: base(nameof(SendOrdersToBitWorker), interval, isRun, Log.Logger)
 		{
 		}
 
-		private void SentOrder(IOrder order)
+		private void SendOrder(IOrder order)
 		{
 			if (order is IDeliveryOrder deliveryOrder)
 			{
-				SentOrder(deliveryOrder, deliveryOrder.Client, deliveryOrder.Phone);
+				SendOrder(deliveryOrder, deliveryOrder.Client, deliveryOrder.Phone);
 			}
 			else
 			{
 				var clientId = order.CustomerIds?.FirstOrDefault() ?? Guid.Empty;
 				var client   = PluginContext.Operations.TryGetClientById(clientId);
 				var phone    = client?.Phones?.FirstOrDefault(item => item.IsMain)?.Value ?? string.Empty;
-				SentOrder(order, client, phone);
+				SendOrder(order, client, phone);
 			}
 		}
 
@@ -87,7 +87,7 @@ namespace Plugin.EvbeNor.App.Workers
 			}
 		}
 
-		private void SentOrder(IOrder order, IClient client, string phone)
+		private void SendOrder(IOrder order, IClient client, string phone)
 		{
 			var orderJson = order.ToJson(client);
 			var res       = PluginContext.OrdersClient.SetOrder(orderJson);
@@ -96,7 +96,7 @@ namespace Plugin.EvbeNor.App.Workers
 				Log.Information(
 					"Order {OrderId} with revision {Revision} has been sent.",
 					order.Id, order.Revision);
-				_sendedRevisions.Add(order.Revision);
+				_sentRevisions.Add(order.Revision);
 				SuccessSentOrderAction(order, phone);
 			}
 		}
@@ -110,8 +110,8 @@ namespace Plugin.EvbeNor.App.Workers
 					return;
 				}
 
-				if (_sendedRevisions == null)
-					_sendedRevisions = PluginContext.Operations.GetOrders()
+				if (_sentRevisions == null)
+					_sentRevisions = PluginContext.Operations.GetOrders()
 						.Select(item => item.Revision)
 						.ToList();
 
@@ -122,7 +122,7 @@ namespace Plugin.EvbeNor.App.Workers
 				}
 
 				var orders = PluginContext.Operations.GetOrders()
-					.Where(item => !_sendedRevisions.Contains(item.Revision))
+					.Where(item => !_sentRevisions.Contains(item.Revision))
 					.Where(item => item.OpenTime.AddSeconds(20) < DateTime.Now)
 					.ToList();
 
@@ -133,7 +133,7 @@ namespace Plugin.EvbeNor.App.Workers
 						Logger.Information(
 							"Найдена не отправленная версия ({Revision}) заказа {OrderNum}:{OrderId}", order.Revision,
 							order.Number, order.Id);
-						SentOrder(order);
+						SendOrder(order);
 					}
 					catch (Exception exc)
 					{

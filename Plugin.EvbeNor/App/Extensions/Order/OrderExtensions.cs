@@ -77,7 +77,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
         /// <param name="order">Заказ.</param>
         /// <param name="guestPhone">Телефон гостя.</param>
         /// <param name="outLimit">Лимит суммы для оплаты <see cref="PaymentLimit"/>.</param>
-        public static void DoCheckn(this IOrder order, string guestPhone, out decimal outLimit) => DoCheckn(order.Id, guestPhone, out outLimit);
+        public static void DoCheckin(this IOrder order, string guestPhone, out decimal outLimit) => DoCheckin(order.Id, guestPhone, out outLimit);
 
         /// <summary>
         /// Вычислить резерв баллов на баллы и уменьшить сумму выгоды на размер установленного лимита оплаты.
@@ -85,7 +85,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
         /// <param name="orderIikoId">Id завака в iiko.</param>
         /// <param name="guestPhone">Телефон гостя.</param>
         /// <param name="outLimit">Лимит суммы для оплаты <see cref="PaymentLimit"/>.</param>
-        public static void DoCheckn(this Guid orderIikoId, string guestPhone, out decimal outLimit)
+        public static void DoCheckin(this Guid orderIikoId, string guestPhone, out decimal outLimit)
         {
             outLimit = default(decimal);
             var _order = PluginContext.Operations.TryGetOrderById(orderIikoId);
@@ -98,7 +98,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
                 {
                     foreach (var childOrderId in childOrderIds)
                     {
-                        DoCheckn(childOrderId, guestPhone, out var childOutLimit);
+                        DoCheckin(childOrderId, guestPhone, out var childOutLimit);
                         outLimit += childOutLimit;
                     }
 
