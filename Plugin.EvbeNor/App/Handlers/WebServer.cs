@@ -36,7 +36,7 @@ namespace Plugin.EvbeNor.App.Handlers
 				WebServerEngine.OnRoute += OnRoute;
 				WebServerEngine.OnError += (engine, e) => Log.Error(e.Exception, "{Message}", e.Message);
 				WebServerEngine.OnInfo += (engine, e) => Log.Information("{Message}", e.Message);
-				WebServerEngine.Start(System.Net.IPAddress.Parse("0.0.0.0"), port, 5);
+				WebServerEngine.Start(IPAddress.Any, port, 5);
 			}
 		}
 

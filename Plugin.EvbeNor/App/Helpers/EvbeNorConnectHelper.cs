@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using Clients.EvbeNor.Models;
 using LazyCache;
+using Plugin.Extension;
 using RestSharp;
 using Serilog;
 
@@ -38,7 +39,7 @@ namespace Plugin.EvbeNor.App.Helpers
             var result = PluginContext.BitAuthClient.Connect(
                     address,
                     PluginContext.WebServerConfig.Port,
-                    Version.Parse("3.3.0.3"),
+                    Version.Parse(Consts.ReleaseVersion),
                     PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal);
 
             if (result == null)

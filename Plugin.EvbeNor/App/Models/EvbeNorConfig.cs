@@ -3,6 +3,7 @@
 using System.Xml.Serialization;
 using Clients.EvbeNor.Models;
 using Newtonsoft.Json;
+using Plugin.EvbeNor.App.Helpers.Config;
 using Plugin.EvbeNor.App.Interfaces;
 
 #endregion
@@ -40,7 +41,7 @@ namespace Plugin.EvbeNor.App.Models
             {
                 return new EvbeNorConfig()
                 {
-                    Server = "https://api.loyalty.example",
+                    Server = EvbeNorConfigHelper.ProdServer,
                     Token = ""
                 };
             }
