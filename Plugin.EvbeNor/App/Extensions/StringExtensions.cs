@@ -10,8 +10,7 @@ namespace Plugin.EvbeNor.App.Extensions
         public static T FromJson<T>(this string source)
             where T : class
         {
-            var target = JsonConvert.DeserializeObject<T>(source);
-            return target;
+            return JsonConvert.DeserializeObject<T>(source);
         }
 
         public static T FromXml<T>(this string value)
@@ -21,8 +20,7 @@ namespace Plugin.EvbeNor.App.Extensions
                 var xmlSerializer = new XmlSerializer(typeof(T));
                 var xmlReaderSettings = new XmlReaderSettings { XmlResolver = null };
                 var xmlReader = XmlReader.Create(stringReader, xmlReaderSettings);
-                var result = (T)xmlSerializer.Deserialize(xmlReader);
-                return result;
+                return (T)xmlSerializer.Deserialize(xmlReader);
             }
         }
     }

@@ -203,8 +203,7 @@ namespace Plugin.EvbeNor.App.Handlers
             {
                 if (PluginContext.PosConfig.IsEnabled == true)
                 {
-                    var response = string.IsNullOrWhiteSpace(PluginContext.PosAuthClient.GetToken());
-                    if (response)
+                    if (string.IsNullOrWhiteSpace(PluginContext.PosAuthClient.GetToken()))
                     {
                         posToken.Status = DiagnosticsStatus.Error;
                         posToken.Information = "Не удалось получить доступ к POS";

@@ -84,7 +84,7 @@ namespace Plugin.EvbeNor.App.Handlers
 
         private decimal GetActualPointsReserve(Resto.Front.Api.Data.Orders.IOrder order, Resto.Front.Api.IOperationService operation)
         {
-            decimal? currentSum = order.GetPointsReserve() ?? 0;
+            var currentSum = order.GetPointsReserve() ?? 0;
             var newSum = order.CalcPointsReserve(operation, PluginContext.GuestClient, PluginContext.PosConfig);
             if (newSum < currentSum)
             {
@@ -92,7 +92,7 @@ namespace Plugin.EvbeNor.App.Handlers
                 return newSum;
             }
 
-            return currentSum.Value;
+            return currentSum;
         }
 
         private void AddBonusType(Resto.Front.Api.Data.Orders.IOrder order, decimal sum, Resto.Front.Api.Data.Payments.IPaymentType iikoCard, Resto.Front.Api.IOperationService operation)

@@ -145,10 +145,8 @@ namespace Plugin.EvbeNor.App.Handlers
 			var requestId = args.RequestParams.GetParam("requestId", Guid.Empty.ToString("N"));
 			try
 			{
-				{
-					var orderId = args.RequestParams.GetParam("order_id", Guid.Empty);
-					OrderToBillAction(clientSocket, orderId, requestId);
-				}
+				var orderId = args.RequestParams.GetParam("order_id", Guid.Empty);
+				OrderToBillAction(clientSocket, orderId, requestId);
 			}
 			catch (Exception ex)
 			{
@@ -174,10 +172,8 @@ namespace Plugin.EvbeNor.App.Handlers
 			var requestId = args.RequestParams.GetParam("requestId", Guid.Empty.ToString("N"));
 			try
 			{
-				{
-					var orderId = args.RequestParams.GetParam("order_id", Guid.Empty);
-					OrderPaymentLimitAction(clientSocket, orderId, requestId);
-				}
+				var orderId = args.RequestParams.GetParam("order_id", Guid.Empty);
+				OrderPaymentLimitAction(clientSocket, orderId, requestId);
 			}
 			catch (Exception ex)
 			{
@@ -203,10 +199,8 @@ namespace Plugin.EvbeNor.App.Handlers
 			var requestId = args.RequestParams.GetParam("requestId", Guid.Empty.ToString("N"));
 			try
 			{
-				{
-					var orderId = args.RequestParams.GetParam("orderId", Guid.Empty);
-					BonusesSpendAction(clientSocket, orderId, requestId);
-				}
+				var orderId = args.RequestParams.GetParam("orderId", Guid.Empty);
+				BonusesSpendAction(clientSocket, orderId, requestId);
 			}
 			catch (Exception ex)
 			{
@@ -232,10 +226,8 @@ namespace Plugin.EvbeNor.App.Handlers
 			var requestId = args.RequestParams.GetParam("requestId", Guid.Empty.ToString("N"));
 			try
 			{
-				{
-					var orderId = args.RequestParams.GetParam("orderId", Guid.Empty);
-					GetOrdersAction(clientSocket, orderId, requestId);
-				}
+				var orderId = args.RequestParams.GetParam("orderId", Guid.Empty);
+				GetOrdersAction(clientSocket, orderId, requestId);
 			}
 			catch (Exception ex)
 			{
@@ -256,13 +248,11 @@ namespace Plugin.EvbeNor.App.Handlers
 			var requestId = args.RequestParams.GetParam("requestId", Guid.Empty.ToString("N"));
 			try
 			{
-				{
-					var orderId = args.RequestParams.GetParam("orderId", Guid.Empty);
-					var guest = args.RequestParams.GetParam("guest", string.Empty);
-					var key = args.RequestParams.GetParam("key", (string)null) ??
-					          PluginContext.ConnectionConfig.Key;
-					AddGuestAction(clientSocket, orderId, guest, key, requestId);
-				}
+				var orderId = args.RequestParams.GetParam("orderId", Guid.Empty);
+				var guest = args.RequestParams.GetParam("guest", string.Empty);
+				var key = args.RequestParams.GetParam("key", (string)null) ??
+				          PluginContext.ConnectionConfig.Key;
+				AddGuestAction(clientSocket, orderId, guest, key, requestId);
 			}
 			catch (Exception ex)
 			{
@@ -283,9 +273,7 @@ namespace Plugin.EvbeNor.App.Handlers
 			var requestId = args.RequestParams.GetParam("requestId", Guid.Empty.ToString("N"));
 			try
 			{
-				{
-					GetPaymentTypesAction(clientSocket, requestId);
-				}
+				GetPaymentTypesAction(clientSocket, requestId);
 			}
 			catch (Exception ex)
 			{
@@ -306,10 +294,8 @@ namespace Plugin.EvbeNor.App.Handlers
 			var requestId = args.RequestParams.GetParam("requestId", Guid.Empty.ToString("N"));
 			try
 			{
-				{
-					var orderId = args.RequestParams.GetParam("orderId", Guid.Empty);
-					GetBonusLimitsAction(clientSocket, orderId, requestId);
-				}
+				var orderId = args.RequestParams.GetParam("orderId", Guid.Empty);
+				GetBonusLimitsAction(clientSocket, orderId, requestId);
 			}
 			catch (Exception ex)
 			{
@@ -330,10 +316,8 @@ namespace Plugin.EvbeNor.App.Handlers
 			var requestId = args.RequestParams.GetParam("requestId", Guid.Empty.ToString("N"));
 			try
 			{
-				{
-					var orderId = args.RequestParams.GetParam("orderId", Guid.Empty);
-					SetOrderToBillAction(clientSocket, orderId, requestId);
-				}
+				var orderId = args.RequestParams.GetParam("orderId", Guid.Empty);
+				SetOrderToBillAction(clientSocket, orderId, requestId);
 			}
 			catch (Exception ex)
 			{

@@ -211,7 +211,7 @@ namespace Plugin.EvbeNor.App.Handlers
 
             if (order != null)
             {
-                var orderWithBonusesWithExtData = PluginContext.Operations.GetOrderById(orderId).AsWithBonuses();
+                PluginContext.Operations.GetOrderById(orderId).AsWithBonuses();
                 
                 order.UpdatePaymentLimits(PluginContext.GuestClient, PluginContext.PosConfig, PluginContext.Operations);
 

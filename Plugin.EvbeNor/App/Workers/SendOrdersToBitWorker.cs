@@ -54,7 +54,7 @@ namespace Plugin.EvbeNor.App.Workers
 			{
 				if (PluginContext.PosConfig?.IsEnabled == true && order != null && order.CustomerIds.Any())
 				{
-					var maxSum = order.GetPaymentLimit().MaxSum;
+					decimal maxSum;
 					var pointsReserve = order.GetPointsReserve() ?? 0.0m;
 					if (pointsReserve > 0.0m)
 					{

@@ -26,22 +26,15 @@ namespace Plugin.EvbeNor.App.Extensions.Order
 
         public static T CacheGet<T>(this Guid orderId, object key, IBlobCache cache, int? timeout = default)
         {
-            T data;
             var cacheKey = $"{key}-{orderId}";
-            var sw = Stopwatch.StartNew();
             try
             {
-                data = default;
-
                 if (timeout.HasValue)
                 {
-                    data = cache.GetObject<T>(cacheKey).Timeout(TimeSpan.FromSeconds(timeout.Value)).Wait();
+                    return cache.GetObject<T>(cacheKey).Timeout(TimeSpan.FromSeconds(timeout.Value)).Wait();
                 }
-                else
-                {
-                    data = cache.GetObject<T>(cacheKey).Wait();
-                }
-                return data;
+
+                return cache.GetObject<T>(cacheKey).Wait();
             }
             catch (KeyNotFoundException)
             {

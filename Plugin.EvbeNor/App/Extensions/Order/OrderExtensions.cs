@@ -232,8 +232,7 @@ namespace Plugin.EvbeNor.App.Extensions.Order
             try
             {
                 if (order == null) return null;
-                var guid = order?.Id ?? Guid.Empty;
-                return PluginContext.Operations.GetOrderById(guid);
+                return PluginContext.Operations.GetOrderById(order.Id);
             }
             catch (EntityNotFoundException)
             {
