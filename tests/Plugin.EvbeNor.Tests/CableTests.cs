@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Plugin.EvbeNor.Tests
 {
-    /// <summary>Jobs 15–17: the BiT cloud's check-ins, bonuses spends and POS properties over the action cable.</summary>
+    /// <summary>The BiT cloud's check-ins, bonuses spends and POS properties over the action cable.</summary>
     public class CableTests
     {
         private const string Ivan = "+79001112233"; // Бонусы 120

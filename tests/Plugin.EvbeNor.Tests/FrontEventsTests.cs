@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Plugin.EvbeNor.Tests
 {
-    /// <summary>Jobs 20–26: the front's events as the plug-in handles them.</summary>
+    /// <summary>The front's events as the plug-in handles them.</summary>
     public class FrontEventsTests
     {
         private const string Ivan = "+79001112233"; // Бонусы 120

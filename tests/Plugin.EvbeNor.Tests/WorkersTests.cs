@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Plugin.EvbeNor.Tests
 {
-    /// <summary>Jobs 14, 18, 19: the plug-in's workers, each driven by its Elapsed.</summary>
+    /// <summary>The plug-in's workers, each driven by its Elapsed.</summary>
     public class WorkersTests
     {
         private static readonly TimeSpan Never = TimeSpan.FromHours(1);
